@@ -143,7 +143,7 @@ namespace CacFilesCleanup
 
             foreach (var directory in Directory.GetDirectories(startLocation))
             {
-                var creationDate = Directory.GetLastAccessTime(directory);
+                var creationDate = Directory.GetLastWriteTime(directory);
                 expiryDays = Convert.ToInt16((currentDate - creationDate).TotalDays);
 
                 await DeleteEmptyDirectory(directory).ConfigureAwait(false);
