@@ -31,7 +31,7 @@ namespace CacFilesCleanup.Tests
         {
             string watched = CustomConfig.FileWatchingLocation;
             string oldFile = NewFile(Path.Combine(watched, "old.txt"), 20);
-            string oldNestedFile = NewFile(Path.Combine(Directory.CreateDirectory(Path.Combine(watched, "sub")).FullName, "old.txt"), 20);
+            string oldNestedFile = NewFile(Path.Combine(watched, "sub", "old.txt"), 20);
             string newFile = NewFile(Path.Combine(watched, "new.txt"), 0);
             string fullFolder = Path.GetDirectoryName(NewFile(Path.Combine(watched, "full", "new.txt"), 0));
             string newEmptyFolder = Directory.CreateDirectory(Path.Combine(watched, "newEmpty")).FullName;
