@@ -130,11 +130,22 @@ namespace CacFilesCleanup
         }
         private async Task GetLogFilesForDeletion()
         {
-            await RunCleanup(CustomConfig.LogFilePath).ConfigureAwait(false);
-            await RunCleanup(CustomConfig.MessageProcessorLogPath).ConfigureAwait(false);
-            await RunCleanup(CustomConfig.BatchFileProcessorLogPath).ConfigureAwait(false);
-            await RunCleanup(CustomConfig.ResultProcessorLogPath).ConfigureAwait(false);
-            await RunCleanup(CustomConfig.FileManagerLogPath).ConfigureAwait(false);
+            await RunLogCleanup(CustomConfig.LogFilePath).ConfigureAwait(false);
+            await RunLogCleanup(CustomConfig.MessageProcessorLogPath).ConfigureAwait(false);
+            await RunLogCleanup(CustomConfig.BatchFileProcessorLogPath).ConfigureAwait(false);
+            await RunLogCleanup(CustomConfig.ResultProcessorLogPath).ConfigureAwait(false);
+            await RunLogCleanup(CustomConfig.FileManagerLogPath).ConfigureAwait(false);
+        }
+        private async Task RunLogCleanup(string path)
+        {
+            try
+            {
+                await RunCleanup(path).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                log.Exception(e.Message, e.StackTrace, string.Empty, string.Empty, string.Empty, string.Empty);
+            }
         }
         private async Task DeleteEmptyDirectory(string startLocation)
         {

@@ -97,6 +97,30 @@ namespace CacFilesCleanup.Tests
         }
 
         [Fact]
+        public void TimerGoesOnPastMissingLogFolderAndLogsException()
+        {
+            CustomConfig.MessageProcessorLogPath = Path.Combine(folder, "missing");
+            string lastFolderFile = NewFile(Path.Combine(CustomConfig.FileManagerLogPath, "old.log"), 20);
+            var service = new StartableCleanupService();
+            try
+            {
+                CustomConfig.FileDeletionHour = DateTime.Now.Hour;
+                service.RunOnStart();
+                for (int wait = 0; wait < 100 && File.Exists(lastFolderFile); wait++)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                CustomConfig.FileDeletionHour = (DateTime.Now.Hour + 1) % 24;
+            }
+
+            Assert.False(File.Exists(lastFolderFile));
+            Assert.Matches(@"\nError\t[^\n]*missing", TestDatabase.LogFile(CustomConfig.LogFilePath, "cleanup"));
+        }
+
+        [Fact]
         public void OnErrorLogsException()
         {
             var service = new CleanupService();
