@@ -106,12 +106,12 @@ namespace CacFilesCleanup
         private void SetFileDeletionTimer()
         {
             fileDeleteTimer = new Timer(CustomConfig.FileDeletionTimerInterval);
-            fileDeleteTimer.Elapsed += new ElapsedEventHandler(FileDeletionTimerInterval);
+            fileDeleteTimer.Elapsed += new ElapsedEventHandler(OnFileDeletionTimerElapsed);
             fileDeleteTimer.AutoReset = true;
             fileDeleteTimer.Enabled = true;
         }
 
-        private void FileDeletionTimerInterval(object source, ElapsedEventArgs e)
+        private void OnFileDeletionTimerElapsed(object source, ElapsedEventArgs e)
         {
             if (DateTime.Now.Hour == CustomConfig.FileDeletionHour)
             {
