@@ -83,21 +83,21 @@ namespace CacFilesCleanup
         private async Task RunCleanup(string path)
         {
             DateTime currentDate = DateTime.Now.Date;
-            int expiryDays = 0;
-            string fileCreationDateString = string.Empty;
+            int ageInDays = 0;
+            string lastModifiedDateString = string.Empty;
             string currentDateString = string.Empty;
 
             // For each file in directory, check file older than the expiry days, and delete file
             foreach (var file in Directory.GetFiles(path, "*.*", SearchOption.AllDirectories))
             {
-                var creationDate = File.GetLastWriteTime(file);
-                expiryDays = Convert.ToInt16((currentDate - creationDate).TotalDays);
-                fileCreationDateString = creationDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                var lastModifiedDate = File.GetLastWriteTime(file);
+                ageInDays = Convert.ToInt16((currentDate - lastModifiedDate).TotalDays);
+                lastModifiedDateString = lastModifiedDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 currentDateString = currentDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-                if (expiryDays >= CustomConfig.FileExpiryDays)
+                if (ageInDays >= CustomConfig.FileExpiryDays)
                 {
                     await DeleteFile(file).ConfigureAwait(false);
-                    log.Message($"File Last Modified Date: {fileCreationDateString}, File Deletion Date: {currentDateString}, File: {file}, Expiry Days {expiryDays}.");
+                    log.Message($"File Last Modified Date: {lastModifiedDateString}, File Deletion Date: {currentDateString}, File: {file}, Expiry Days {ageInDays}.");
                 }
             }
             // For each empty sub-directory of the watched location, check directory older than the expiry days, and delete it
@@ -150,12 +150,12 @@ namespace CacFilesCleanup
         private async Task DeleteEmptyDirectory(string startLocation)
         {
             DateTime currentDate = DateTime.Now.Date;
-            int expiryDays = 0;
+            int ageInDays = 0;
 
             foreach (var directory in Directory.GetDirectories(startLocation))
             {
-                var creationDate = Directory.GetLastWriteTime(directory);
-                expiryDays = Convert.ToInt16((currentDate - creationDate).TotalDays);
+                var lastModifiedDate = Directory.GetLastWriteTime(directory);
+                ageInDays = Convert.ToInt16((currentDate - lastModifiedDate).TotalDays);
 
                 await DeleteEmptyDirectory(directory).ConfigureAwait(false);
                 if (Directory.GetFiles(directory).Length == 0 &&
@@ -163,7 +163,7 @@ namespace CacFilesCleanup
                 {
                     try
                     {
-                        if (expiryDays >= CustomConfig.FileExpiryDays)
+                        if (ageInDays >= CustomConfig.FileExpiryDays)
                         {
                             Directory.Delete(directory, false);
                             log.Message($"Directory Deleted :{directory}");
