@@ -118,8 +118,7 @@ namespace CacFilesCleanup
                 // Cac Files
                 Task.Run(async () =>
                 {
-                    var returnvalue = await GetCACFilesForDeletion().ConfigureAwait(false);
-                    return returnvalue;
+                    return await GetCACFilesForDeletion().ConfigureAwait(false);
                 });
                 // Log Files
                 Task.Run(async () =>
