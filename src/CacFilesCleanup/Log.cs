@@ -60,8 +60,7 @@ namespace CacFilesCleanup
             LoggingRule rule = new LoggingRule("*", LogLevel.Debug, fileTarget);
             config.LoggingRules.Add(rule);
 
-            DatabaseTarget databaseTarget = new DatabaseTarget();
-            databaseTarget = InsertLog(databaseConnection);
+            DatabaseTarget databaseTarget = InsertLog(databaseConnection);
             config.AddTarget("database", databaseTarget);
             LoggingRule ruleone = new LoggingRule("*", LogLevel.Debug, databaseTarget);
 
@@ -79,10 +78,9 @@ namespace CacFilesCleanup
         {
             // Create logging configuration
             LoggingConfiguration config = new LoggingConfiguration();
-            DatabaseTarget target = new DatabaseTarget();
 
             // Insertion
-            target = InsertLog(databaseConnection);
+            DatabaseTarget target = InsertLog(databaseConnection);
             LoggingRule rule = new LoggingRule("*", LogLevel.Debug, target);
 
             config.LoggingRules.Add(rule);
