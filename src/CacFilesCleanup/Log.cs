@@ -62,9 +62,9 @@ namespace CacFilesCleanup
 
             DatabaseTarget databaseTarget = InsertLog(databaseConnection);
             config.AddTarget("database", databaseTarget);
-            LoggingRule ruleone = new LoggingRule("*", LogLevel.Debug, databaseTarget);
+            LoggingRule databaseRule = new LoggingRule("*", LogLevel.Debug, databaseTarget);
 
-            config.LoggingRules.Add(ruleone);
+            config.LoggingRules.Add(databaseRule);
             LogManager.Configuration = config;
             logger = (CustomLogger)LogManager.GetCurrentClassLogger(typeof(CustomLogger));
             LogManager.ThrowExceptions = true; // For Development Testing
